@@ -208,8 +208,7 @@ namespace Torritix.TechHub.Plugins
             };
 
             // Runs on a pool thread so the one-second polling below does not hold the caller; the
-            // token only stops the task from starting, cancellation after that is left to the UI
-            // calls.
+            // token also ends the polling, and the test is then reported as Aborted.
             return await Task.Run(async () =>
             {
                 float overallResult = 0f;
@@ -231,12 +230,12 @@ namespace Torritix.TechHub.Plugins
                     if (_uiEngineInterfaceProxy != null)
                     {
                         await _uiEngineInterfaceProxy.InvokeUI(IdmName, (ushort)0, GetItemIdMappedValue(itemId), null!, cancellationToken);
-                        // Polls once a second until the UI reports a non-empty status; no timeout
-                        // exists, so a status that stays empty keeps this loop running.
+                        // Polls once a second until the UI reports a non-empty status or the caller
+                        // cancels.
                         while (testFinalResult == string.Empty)
                         {
                             //To make sure the DTP diagnostic doesn't complete until execution time is completed.
-                            await Task.Delay(TimeSpan.FromSeconds(1d));
+                            await Task.Delay(TimeSpan.FromSeconds(1d), cancellationToken);
                             var testStatus = await _uiEngineInterfaceProxy.GetTestStatus();
                             testFinalResult = testStatus;
                         }

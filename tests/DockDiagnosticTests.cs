@@ -106,13 +106,17 @@ namespace Torritix.TechHub.Plugins.Tests
             Assert.Empty(output.ToString());
         }
 
-        [Fact]
-        public async Task RunDockDiagAsync_aborts_a_test_when_the_answers_end()
+        [Theory]
+        [InlineData("", Timeout.Infinite)]
+        [InlineData("\nPass\n", 500)]
+        public async Task RunDockDiagAsync_aborts_a_test_when_the_answers_end_or_it_is_cancelled_while_awaiting_one(string answers, int cancelAfterMs)
         {
-            var results = await PluginHost.RunDockDiagAsync(PluginHost.CreatePlugin(), new List<string> { "Dock_dock-02" }, _localApp.Id,
-                string.Empty, TextWriter.Null, new Updates());
+            using var cancellation = new CancellationTokenSource();
+            var run = PluginHost.RunDockDiagAsync(PluginHost.CreatePlugin(), new List<string> { "Dock_dock-02" }, _localApp.Id,
+                answers, TextWriter.Null, new Updates(), cancellation.Token);
+            cancellation.CancelAfter(cancelAfterMs);
 
-            var result = Assert.Single(results).Value.OverallResult;
+            var result = Assert.Single(await run).Value.OverallResult;
             Assert.False(result.Result);
             Assert.Equal("result.aborted", result.ResultString);
         }

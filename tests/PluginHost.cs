@@ -30,7 +30,7 @@ namespace Torritix.TechHub.Plugins.Tests
         }
 
         public static Task<List<DiagnosticsDatatypeItem<DockDiagnosticResult>>> RunDockDiagAsync(BaseDiagnosticPlugin plugin, List<string> itemIds,
-            int appProcessId, string answers, TextWriter output, IProgress<ProgressUpdate> progress)
+            int appProcessId, string answers, TextWriter output, IProgress<ProgressUpdate> progress, CancellationToken cancellationToken = default)
         {
             MethodInfo diagnostic = plugin.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
                 .Single(method => method.GetCustomAttribute<DiagnosticMethodAttribute>() != null);
@@ -40,7 +40,7 @@ namespace Torritix.TechHub.Plugins.Tests
                 UiEngineInterfaceProxy = new TextUiEngine(new StringReader(answers), output),
             };
             return (Task<List<DiagnosticsDatatypeItem<DockDiagnosticResult>>>)diagnostic.Invoke(plugin,
-                new object[] { itemIds, arguments, progress, CancellationToken.None });
+                new object[] { itemIds, arguments, progress, cancellationToken });
         }
 
         private sealed class Agent : IAgent
