@@ -25,7 +25,7 @@ namespace Torritix.TechHub.Plugins
     /// <summary>
     /// Plugin to run Dock diagnostic check
     /// </summary>
-    [Torritix.Client.Framework.Common.Annotations.Plugin("{cf059088-937e-44cb-b5b1-2aa321401ca9}", "Dock Diagnostics Plugin", Version = "1.0.0.0", Description = "Run the dock diagnostic test")]
+    [Torritix.Client.Framework.Common.Annotations.Plugin(Id, Name, Version = Version, Description = Description)]
     public class DockDiagnostic: BaseDiagnosticPlugin
     {
         private const string Id = "{cf059088-937e-44cb-b5b1-2aa321401ca9}";
