@@ -211,13 +211,11 @@ namespace Torritix.TechHub.Plugins
             // token also ends the polling, and the test is then reported as Aborted.
             return await Task.Run(async () =>
             {
-                float overallResult = 0f;
-
                 try
                 {
                     progress?.Report(progressData.Clone());
 
-                    _log.Debug($"{nameof(DockDiagnostic)}: Starting execution of {nameof(RunTestAsync)}: {overallResult}% done");
+                    _log.Debug($"{nameof(DockDiagnostic)}: Starting execution of {nameof(RunTestAsync)}: 0% done");
 
                     // Callback function
                     RunTestCallback ??= (cbd) =>
@@ -229,15 +227,14 @@ namespace Torritix.TechHub.Plugins
                     string testFinalResult = string.Empty;
                     if (_uiEngineInterfaceProxy != null)
                     {
-                        await _uiEngineInterfaceProxy.InvokeUI(IdmName, (ushort)0, GetItemIdMappedValue(itemId), null!, cancellationToken);
+                        await _uiEngineInterfaceProxy.InvokeUI(IdmName, 0, GetItemIdMappedValue(itemId), null, cancellationToken);
                         // Polls once a second until the UI reports a non-empty status or the caller
                         // cancels.
                         while (testFinalResult == string.Empty)
                         {
                             //To make sure the DTP diagnostic doesn't complete until execution time is completed.
                             await Task.Delay(TimeSpan.FromSeconds(1d), cancellationToken);
-                            var testStatus = await _uiEngineInterfaceProxy.GetTestStatus();
-                            testFinalResult = testStatus;
+                            testFinalResult = await _uiEngineInterfaceProxy.GetTestStatus();
                         }
 
                         // Called after the final status; its return value is not used.
