@@ -63,14 +63,14 @@ namespace Torritix.TechHub.Plugins
                     return new List<CommodityDataCommonFormat>();
                 }
 
-                var tmp = new List<CommodityDataCommonFormat>(devices.Count);
+                var records = new List<CommodityDataCommonFormat>(devices.Count);
                 foreach (var device in devices)
                 {
                     var common = CommodityDataCommonFormat.GetCommonType(new DockDiagnosticResult().Metadata, device.Info, device.ItemId, true);
-                    tmp.Add(common);
+                    records.Add(common);
                 }
 
-                return tmp;
+                return records;
             }
             catch (Exception ex)
             {
@@ -88,7 +88,7 @@ namespace Torritix.TechHub.Plugins
         {
             try
             {
-                var tmpData = new List<DockDataEx>();
+                var docks = new List<DockDataEx>();
 
                 string configuration = DockDiagWrapper.GetConfiguration();
                 // Null means no configuration; an empty list would mean a configuration with no
@@ -100,13 +100,13 @@ namespace Torritix.TechHub.Plugins
 
                 // The configuration is one dock per line as "name,id"; blank lines are dropped.
                 string[] devices = configuration.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
-                foreach (string tmp in devices)
+                foreach (string device in devices)
                 {
                     // Lines without a comma are skipped; text after a second comma is ignored.
-                    if (tmp.Contains(','))
+                    if (device.Contains(','))
                     {
-                        string name = tmp.Split(',')[0].Trim();
-                        string itemId = tmp.Split(',')[1].Trim();
+                        string name = device.Split(',')[0].Trim();
+                        string itemId = device.Split(',')[1].Trim();
                         var dockData = new DockDataEx
                         {
                             ItemId = $"Dock_{GetDockId(itemId)}",
@@ -121,11 +121,11 @@ namespace Torritix.TechHub.Plugins
 
                         dockData.Info.Capability.Add("Dock");
 
-                        tmpData.Add(dockData);
+                        docks.Add(dockData);
                     }
                 }
 
-                return tmpData;
+                return docks;
             }
             catch (Exception ex)
             {
