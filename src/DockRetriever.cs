@@ -66,15 +66,14 @@ namespace Torritix.TechHub.Plugins
                 var records = new List<CommodityDataCommonFormat>(devices.Count);
                 foreach (var device in devices)
                 {
-                    var common = CommodityDataCommonFormat.GetCommonType(new DockDiagnosticResult().Metadata, device.Info, device.ItemId, true);
-                    records.Add(common);
+                    records.Add(CommodityDataCommonFormat.GetCommonType(new DockDiagnosticResult().Metadata, device.Info, device.ItemId, true));
                 }
 
                 return records;
             }
             catch (Exception ex)
             {
-                _log.Error($"Failure executing the dock Telemetry Data Collection.").Debug(ex, "CollectData");
+                _log.Error(DockDiagnostic.CollectErrorMessage).Debug(ex, "CollectData");
                 return new List<CommodityDataCommonFormat>();
             }
         }
@@ -129,7 +128,7 @@ namespace Torritix.TechHub.Plugins
             }
             catch (Exception ex)
             {
-                _log.Error($"Failure executing the dock Telemetry Data Collection.").Debug(ex, "GetAllDockData: An exception occurred.");
+                _log.Error(DockDiagnostic.CollectErrorMessage).Debug(ex, "GetAllDockData: An exception occurred.");
                 return null;
             }
         }
@@ -145,7 +144,7 @@ namespace Torritix.TechHub.Plugins
             {
                 string hidPath = DockDiagWrapper.GetHidPath(dockId);
 
-                if (hidPath != null && !string.IsNullOrEmpty(hidPath))
+                if (!string.IsNullOrEmpty(hidPath))
                 {
                     // Upper-cased so the same device gives the same key whatever case the path
                     // comes back in.
